@@ -10,7 +10,7 @@ namespace WeldeZo;
 
 /// <summary>A directory listing: path bar, drive and free space, file grid
 /// and a status line with the selection totals.</summary>
-internal sealed class FilePanel : UserControl
+internal sealed partial class FilePanel : UserControl
 {
     private readonly ComboBox _drives = new();
     private readonly Label _free = new();

@@ -5,7 +5,7 @@ namespace WeldeZo;
 
 /// <summary>The F1 window: a table of every keyboard shortcut. Esc or F1
 /// closes it.</summary>
-internal sealed class HelpForm : Form
+internal sealed partial class HelpForm : Form
 {
     /// <summary>
     /// Rows with empty Keys are section headings spanning both columns; the rest are
@@ -20,6 +20,7 @@ internal sealed class HelpForm : Form
         ("Alt+F1", "Pick a drive for the left panel"),
         ("Alt+F2", "Pick a drive for the right panel"),
         ("Ctrl+Left", "Show this folder in the other panel"),
+        ("Ctrl+\\", "Go to the root folder"),
         ("", "Marking files"),
         ("Space", "Mark or unmark the file under the cursor"),
         ("Insert", "Mark and step down"),
