@@ -122,7 +122,8 @@ internal sealed class FileList : ListView
     {
         bool cursor = e.Item.Selected;
         Color back = !cursor ? BackColor : PanelActive ? Theme.Accent : Theme.SurfaceDim;
-        Color fore = cursor ? Color.White : Entries[e.ItemIndex].Marked ? Theme.Marked : ForeColor;
+        Color fore = Entries[e.ItemIndex].Marked ? (cursor ? Theme.MarkedOnCursor : Theme.Marked) :
+            cursor ? Color.White : ForeColor;
         using (var brush = new SolidBrush(back)) e.Graphics.FillRectangle(brush, e.Bounds);
         var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix |
             (e.ColumnIndex == 2 ? TextFormatFlags.Right : TextFormatFlags.Left);

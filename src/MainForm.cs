@@ -24,7 +24,6 @@ internal sealed class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = Theme.Plane;
         Font = Theme.UiFont;
-        KeyPreview = true;
 
         var panels = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1 };
         panels.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));

@@ -15,8 +15,9 @@ internal static class Theme
     public static readonly Color SurfaceAlt = Color.FromArgb(235, 235, 235);
     public static readonly Color SurfaceDim = Color.FromArgb(110, 110, 110);
     public static readonly Color SurfaceText = Color.FromArgb(32, 32, 32);
-    /// <summary>Text of the marked rows.</summary>
+    /// <summary>Text of the marked rows, off and on the cursor.</summary>
     public static readonly Color Marked = Color.FromArgb(196, 43, 28);
+    public static readonly Color MarkedOnCursor = Color.FromArgb(255, 214, 0);
     /// <summary>The status line when it tells of an error.</summary>
     public static readonly Color Error = Color.FromArgb(196, 43, 28);
 
