@@ -18,8 +18,3 @@ internal sealed partial class FilePanel
 {
     private new int LogicalToDeviceUnits(int value) => Dpi.Scale(value);
 }
-
-internal sealed partial class HelpForm
-{
-    private new int LogicalToDeviceUnits(int value) => Dpi.Scale(value);
-}

@@ -5,7 +5,7 @@ namespace WeldeZo;
 
 /// <summary>The F1 window: a table of every keyboard shortcut. Esc or F1
 /// closes it.</summary>
-internal sealed partial class HelpForm : Form
+internal sealed class HelpForm : Form
 {
     /// <summary>
     /// Rows with empty Keys are section headings spanning both columns; the rest are
@@ -59,15 +59,15 @@ internal sealed partial class HelpForm : Form
         Font = Theme.UiFont;
         KeyPreview = true;
 
-        // The padding is converted from logical units here; the form also scales by DPI from a 96
-        // dpi baseline set above.
+        // Margins and padding are in 96-dpi units; the form scales them by DPI from the baseline
+        // set above.
         var table = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 2,
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            Padding = new Padding(LogicalToDeviceUnits(16)),
+            Padding = new Padding(16),
         };
         table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
@@ -81,16 +81,14 @@ internal sealed partial class HelpForm : Form
                 var heading = NewLabel(does, Theme.Accent, Theme.UiBold);
                 // The first heading gets no top margin so the table starts flush with its padding;
                 // later headings get a gap to separate sections.
-                heading.Margin = new Padding(0, row == 0 ? 0 : LogicalToDeviceUnits(14), 0,
-                    LogicalToDeviceUnits(4));
+                heading.Margin = new Padding(0, row == 0 ? 0 : 14, 0, 4);
                 table.Controls.Add(heading, 0, row);
                 table.SetColumnSpan(heading, 2);
             }
             else
             {
                 var key = NewLabel(keys, Theme.Ink, Theme.UiBold);
-                key.Margin = new Padding(0, LogicalToDeviceUnits(2), LogicalToDeviceUnits(22),
-                    LogicalToDeviceUnits(2));
+                key.Margin = new Padding(0, 2, 22, 2);
                 table.Controls.Add(key, 0, row);
                 table.Controls.Add(NewLabel(does, Theme.Muted, Theme.UiFont), 1, row);
             }
@@ -106,18 +104,10 @@ internal sealed partial class HelpForm : Form
             BackColor = Theme.ButtonFace,
             ForeColor = Theme.Ink,
             Anchor = AnchorStyles.Right,
-            Margin = new Padding(
-                LogicalToDeviceUnits(16),
-                LogicalToDeviceUnits(4),
-                LogicalToDeviceUnits(16),
-                LogicalToDeviceUnits(12)),
+            Margin = new Padding(16, 4, 16, 12),
         };
         close.FlatAppearance.BorderColor = Theme.ButtonEdge;
-        close.Padding = new Padding(
-            LogicalToDeviceUnits(14),
-            LogicalToDeviceUnits(3),
-            LogicalToDeviceUnits(14),
-            LogicalToDeviceUnits(3));
+        close.Padding = new Padding(14, 3, 14, 3);
 
         var stack = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2,
             AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
