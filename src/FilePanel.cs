@@ -84,8 +84,8 @@ internal sealed partial class FilePanel : UserControl
     {
         int pathTextHeight = TextRenderer.MeasureText("Xgy", _path.Font).Height;
         int infoTextHeight = TextRenderer.MeasureText("Xgy", _info.Font).Height;
-        int driveTextHeight = Math.Max(_drives.PreferredHeight, pathTextHeight + LogicalToDeviceUnits(8));
-        _root.RowStyles[0].Height = driveTextHeight + LogicalToDeviceUnits(6);
+        int driveHeight = Math.Max(_drives.PreferredHeight, pathTextHeight + LogicalToDeviceUnits(8));
+        _root.RowStyles[0].Height = driveHeight + LogicalToDeviceUnits(6);
         _root.RowStyles[1].Height = pathTextHeight + LogicalToDeviceUnits(10);
         _root.RowStyles[3].Height = infoTextHeight + LogicalToDeviceUnits(12);
         _drives.Width = LogicalToDeviceUnits(170);
