@@ -4,7 +4,7 @@ using System.Drawing;
 namespace WeldeZo;
 
 /// <summary>Scales a 96-dpi length to the screen's DPI. Mono's Windows Forms has no
-/// Control.LogicalToDeviceUnits, so the classes that call it get their own here.</summary>
+/// Control.LogicalToDeviceUnits, so FilePanel, which calls it, gets its own here.</summary>
 internal static class Dpi
 {
     public static int Scale(int value)
